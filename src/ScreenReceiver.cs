@@ -14,7 +14,7 @@ using UzakMasaustu;
 
 public class ScreenReceiver
 {
-    private const string ServerIp = "203.0.113.10";
+    private static readonly string ServerIp = System.Configuration.ConfigurationManager.AppSettings["SignalingServerIp"] ?? "203.0.113.10";
     private const int ServerPort = 8080;
 
     private readonly string _roomID;
