@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
@@ -33,22 +34,29 @@ namespace UzakMasaustu
             _monitoring = true;
             _monitorThread = new Thread(() =>
             {
-                // Mevcut içerik başlangıç kabul edilir; sadece sonraki kopyalamalar gönderilir
-                _lastSeen = ReadSignature(out _, out _);
+                // İlk okuma başlangıç kabul edilir; sadece sonraki kopyalamalar gönderilir
+                bool baseline = true;
                 while (_monitoring)
                 {
-                    Thread.Sleep(PollIntervalMs);
                     try
                     {
                         string signature = ReadSignature(out string text, out string[] files);
-                        if (signature == null || signature == _lastSeen || !_monitoring) continue;
-                        _lastSeen = signature;
-                        if (files != null)
-                            ClipboardFilesChanged?.Invoke(files);
-                        else
-                            ClipboardTextChanged?.Invoke(text);
+                        if (baseline)
+                        {
+                            _lastSeen = signature;
+                            baseline = false;
+                        }
+                        else if (signature != null && signature != _lastSeen && _monitoring)
+                        {
+                            _lastSeen = signature;
+                            if (files != null)
+                                ClipboardFilesChanged?.Invoke(files);
+                            else
+                                ClipboardTextChanged?.Invoke(text);
+                        }
                     }
                     catch { } // Pano geçici olarak okunamayabilir
+                    Thread.Sleep(PollIntervalMs);
                 }
             });
             _monitorThread.SetApartmentState(ApartmentState.STA);
@@ -128,11 +136,14 @@ namespace UzakMasaustu
             string[] f = null;
             RunSta(() =>
             {
-                var dropList = Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList() : null;
-                if (dropList != null && dropList.Count > 0)
-                    f = dropList.Cast<string>().ToArray();
-                else if (Clipboard.ContainsText())
-                    t = Clipboard.GetText();
+                // Tek bir anlık görüntüden okunur; dosya listesi metinden önce gelir
+                IDataObject data = Clipboard.GetDataObject();
+                f = (data?.GetData(DataFormats.FileDrop) as IEnumerable)?.Cast<string>().ToArray();
+                if (f == null || f.Length == 0)
+                {
+                    f = null;
+                    t = data?.GetData(DataFormats.UnicodeText) as string;
+                }
             });
             text = t;
             files = f;

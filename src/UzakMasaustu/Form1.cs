@@ -186,7 +186,11 @@ namespace UzakMasaustu
 
         private void OnStatusUpdate(string status)
         {
-            RunOnUi(() => lblStatus.Text = status);
+            // Oturum kapandıktan sonra gelen durumlar sonucu ezmesin
+            RunOnUi(() =>
+            {
+                if (_receiver != null) lblStatus.Text = status;
+            });
         }
 
         private void OnConnectionFailed(string reason)
@@ -353,6 +357,11 @@ namespace UzakMasaustu
         private void RunOnUi(Action action)
         {
             if (IsDisposed || !IsHandleCreated) return;
+            if (!InvokeRequired)
+            {
+                action();
+                return;
+            }
             try
             {
                 BeginInvoke(action);

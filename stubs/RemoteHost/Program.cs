@@ -130,7 +130,7 @@ async Task OnText(Peer p, string text)
             Log($"[pano] metin: {msg["text"]}");
             break;
         case "clipboard-files-pending":
-            Log($"[pano] dosyalar bildirildi: {msg["count"]} öğe ({msg["sizeInfo"]}): {msg["items"]?.ToJsonString()}");
+            Log($"[pano] dosyalar bildirildi: {msg["count"]} öğe ({msg["sizeInfo"]}): {string.Join(", ", msg["items"].AsArray())}");
             await p.Send(new JsonObject { ["type"] = "clipboard-paste-request", ["roomID"] = p.Room });
             break;
         case "clipboard-paste-request":
@@ -253,7 +253,6 @@ async Task SendOfferedFiles(Peer p)
     await p.Send(new JsonObject { ["type"] = "clipboard-files-sync-start", ["roomID"] = p.Room, ["count"] = paths.Length });
     await p.Send(new JsonObject { ["type"] = "clipboard-transfer-progress", ["percent"] = 50, ["message"] = "Paketleniyor" });
     using var ms = new MemoryStream();
-    ms.Write(Encoding.ASCII.GetBytes("UMCLIP1"));
     using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
     {
         foreach (var path in paths)
@@ -273,7 +272,7 @@ async Task SendOfferedFiles(Peer p)
         w.Write(new JsonObject { ["type"] = "clipboard-files", ["items"] = items }.ToJsonString());
     }
     await p.Send(new JsonObject { ["type"] = "clipboard-transfer-progress", ["percent"] = 100, ["message"] = "Paket hazır" });
-    await p.SendBytes(ms.ToArray());
+    await p.SendBytes(Encoding.ASCII.GetBytes("UMCLIP1").Concat(ms.ToArray()).ToArray());
     Log($"[pano] {paths.Length} öğe gönderildi ({ms.Length} bayt)");
 }
 
