@@ -21,7 +21,6 @@ namespace UzakMasaustu
         private static readonly object ClipboardLock = new object();
 
         private volatile bool _monitoring;
-        private Thread _monitorThread;
         // Panoda en son görülen (ya da bizim yazdığımız) içerik; değişiklik buna göre anlaşılır
         private string _lastSeen;
 
@@ -32,7 +31,7 @@ namespace UzakMasaustu
         {
             if (_monitoring) return;
             _monitoring = true;
-            _monitorThread = new Thread(() =>
+            var monitor = new Thread(() =>
             {
                 // İlk okuma başlangıç kabul edilir; sadece sonraki kopyalamalar gönderilir
                 bool baseline = true;
@@ -59,9 +58,9 @@ namespace UzakMasaustu
                     Thread.Sleep(PollIntervalMs);
                 }
             });
-            _monitorThread.SetApartmentState(ApartmentState.STA);
-            _monitorThread.IsBackground = true;
-            _monitorThread.Start();
+            monitor.SetApartmentState(ApartmentState.STA);
+            monitor.IsBackground = true;
+            monitor.Start();
         }
 
         public void StopMonitoring()
