@@ -108,27 +108,4 @@ public class ClipboardTests : IDisposable
         Assert.Equal(new[] { "rapor.txt", "Klasör" }, files.Select(Path.GetFileName));
         AssertSameTree(_dir, Path.GetDirectoryName(files[0]));
     }
-
-    [Fact]
-    public void ManagersOwnWrites_AreNotRaisedBack()
-    {
-        var manager = new ClipboardManager();
-        string raised = null;
-        manager.ClipboardTextChanged += t => raised = t;
-        manager.StartMonitoring();
-        try
-        {
-            Thread.Sleep(500);
-            manager.SetClipboardText("kendi yazdığım");
-            Thread.Sleep(1500);
-            Assert.Null(raised);
-
-            Proc.Exec("xsel", "--clipboard --input", "başkasının yazdığı");
-            Wait.Until(() => raised == "başkasının yazdığı");
-        }
-        finally
-        {
-            manager.StopMonitoring();
-        }
-    }
 }

@@ -85,7 +85,7 @@ public class Form1Tests : IDisposable
         Wait.Until(() => TextOf("lblStats").StartsWith("Frames: "));
         _host.WaitFor(l => l.StartsWith($"[istek] oda=123456789 izleyici oda={room} "), from: mark);
         long logId = 0;
-        Wait.Until(() => (logId = Convert.ToInt64(Db.Scalar("SELECT COALESCE(MAX(id), 0) FROM connection_logs WHERE from_room_id = @p AND to_room_id = '123456789' AND connection_end_time IS NULL", room))) > 0);
+        Wait.Until(() => (logId = Convert.ToInt64(Db.Scalar("SELECT COALESCE(MAX(id), 0) FROM connection_logs WHERE from_room_id = @p AND to_room_id = @p1 AND connection_end_time IS NULL", room, RemoteHost.Room))) > 0);
 
         _ui.Run(() => ((Button)Find("btnDisconnect")).PerformClick());
 
@@ -98,8 +98,8 @@ public class Form1Tests : IDisposable
     public void ConnectByUserName_KnownAndUnknown()
     {
         MyRoom();
-        Db.Scalar("INSERT INTO room_ids (machine_key, room_id, username, status) VALUES ('test-uzak', @p, 'uzak_kullanici', 'online') " +
-            "ON DUPLICATE KEY UPDATE room_id = VALUES(room_id), username = VALUES(username)", RemoteHost.Room);
+        Db.Scalar("INSERT INTO room_ids (machine_key, room_id, username, status) VALUES (@p, @p1, @p2, @p3) " +
+            "ON DUPLICATE KEY UPDATE room_id = VALUES(room_id), username = VALUES(username)", "test-uzak", RemoteHost.Room, "uzak_kullanici", "online");
 
         Connect("yok_boyle_biri", RemoteHost.Password);
         Wait.Until(() => TextOf("lblStatus") == "Kullanıcı bulunamadı: yok_boyle_biri");

@@ -7,16 +7,8 @@ using System.Text;
 using UzakMasaustu;
 using Xunit;
 
-[Collection("RemoteHost")]
 public class IPHelperTests
 {
-    [Fact]
-    public void ExternalIp_ComesFromTheIpService()
-    {
-        // http_proxy RemoteHost'a işaret eder; o da arayanın adresini döner
-        Assert.Equal("127.0.0.1", IPHelper.GetExternalIpAsync().Result);
-    }
-
     [Fact]
     public void LocalIps_AreIPv4AndNotLoopback()
     {

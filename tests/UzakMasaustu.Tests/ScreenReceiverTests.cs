@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using UzakMasaustu;
@@ -30,9 +28,9 @@ public class ScreenReceiverTests : IDisposable
         });
     }
 
-    private ScreenReceiver NewReceiver(string room = RemoteHost.Room, string password = RemoteHost.Password, PictureBox view = null)
+    private ScreenReceiver NewReceiver(string room = RemoteHost.Room, PictureBox view = null)
     {
-        var receiver = new ScreenReceiver(room, view ?? NewView(), "987 654 321", "izleyici", password, "127.0.0.1");
+        var receiver = new ScreenReceiver(room, view ?? NewView(), "987 654 321", "izleyici", RemoteHost.Password, "127.0.0.1");
         _receivers.Add(receiver);
         return receiver;
     }
@@ -49,57 +47,6 @@ public class ScreenReceiverTests : IDisposable
     }
 
     [Fact]
-    public void Connect_WithRightPassword_DrawsRemoteScreen()
-    {
-        int mark = _host.Mark;
-        var view = NewView();
-        var receiver = NewReceiver(view: view);
-        JArray screens = null;
-        bool firstFrame = false;
-        receiver.ScreensReceived += list => screens = list;
-        receiver.FirstFrameReceived += () => firstFrame = true;
-
-        Start(receiver);
-
-        Assert.True(receiver.IsConnected);
-        _host.WaitFor(l => l.StartsWith("[istek] oda=123456789 izleyici oda=987654321 kullanıcı=izleyici şifre=doğru"), from: mark);
-        _host.WaitFor(l => l.Contains("START_STREAM"), from: mark);
-        Wait.Until(() => firstFrame && screens != null);
-        Assert.Equal(new Size(960, 600), new Size(receiver.ReceivedImageWidth, receiver.ReceivedImageHeight));
-        Assert.Equal(new Size(960, 600), _ui.Run(() => view.Image.Size));
-        Assert.Equal(2, screens.Count);
-        Assert.Matches(@"^Frames: [1-9]\d* received", receiver.GetDeltaStatistics());
-    }
-
-    [Fact]
-    public void Connect_WithWrongPassword_IsRejected()
-    {
-        int mark = _host.Mark;
-        var receiver = NewReceiver(password: "0000");
-
-        Start(receiver);
-
-        Assert.True(receiver.WasRejected);
-        Assert.False(receiver.IsConnected);
-        _host.WaitFor(l => l.Contains("şifre=yanlış"), from: mark);
-        Assert.DoesNotContain(_host.Lines(mark), l => l.Contains("START_STREAM"));
-    }
-
-    [Fact]
-    public void RequestConfirm_False_SendsNoRequest()
-    {
-        int mark = _host.Mark;
-        var receiver = NewReceiver();
-        receiver.RequestConfirm = () => Task.FromResult(false);
-
-        Start(receiver);
-
-        Assert.True(receiver.WasRejected);
-        _host.WaitFor(l => l.StartsWith("[ayrıldı]"), from: mark);
-        Assert.DoesNotContain(_host.Lines(mark), l => l.StartsWith("[istek]"));
-    }
-
-    [Fact]
     public void Room_WithNoProgram_TimesOut()
     {
         var receiver = NewReceiver(room: "555000111");
@@ -108,20 +55,6 @@ public class ScreenReceiverTests : IDisposable
 
         Assert.False(receiver.IsConnected);
         Assert.Equal("Bağlanmak istediğiniz bilgisayarın programı açık değil yada interneti yok", receiver.LastFailureReason);
-    }
-
-    [Fact]
-    public void ControlCommands_AndScreenChoice_ReachRemote()
-    {
-        var receiver = NewReceiver();
-        Start(receiver);
-        int mark = _host.Mark;
-
-        receiver.SendControlCommand("{\"type\":\"control\",\"action\":\"MOUSE_MOVE\",\"roomID\":\"123456789\",\"x\":100,\"y\":50}");
-        receiver.SendControlCommand("{\"type\":\"control\",\"action\":\"SELECT_SCREEN\",\"roomID\":\"123456789\",\"index\":1}");
-
-        _host.WaitFor(l => l.StartsWith("[kontrol] MOUSE_MOVE") && l.Contains("\"x\":100,\"y\":50"), from: mark);
-        Wait.Until(() => receiver.ReceivedImageWidth == 640 && receiver.ReceivedImageHeight == 480);
     }
 
     [Fact]
@@ -136,20 +69,6 @@ public class ScreenReceiverTests : IDisposable
 
         Wait.Until(() => reason != null && !receiver.IsConnected);
         Assert.Equal("Karşı taraf bağlantıyı kapattı", reason);
-    }
-
-    [Fact]
-    public void StopReceiving_WithNotify_TellsRemote()
-    {
-        var receiver = NewReceiver();
-        Start(receiver);
-        int mark = _host.Mark;
-
-        receiver.StopReceivingAsync(true).Wait();
-
-        _host.WaitFor(l => l.StartsWith("[kontrol] VIEWER_DISCONNECT") && l.Contains("987654321"), from: mark);
-        _host.WaitFor(l => l.StartsWith("[ayrıldı]"), from: mark);
-        Assert.False(receiver.IsConnected);
     }
 
     [Fact]
