@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Kurulum: eksik Debian paketleri, MariaDB (127.0.0.1:3306) ve src/App.config'deki veritabanı kullanıcısı.
 set -euo pipefail
-packages="mono-devel libgdiplus xvfb xauth mariadb-server mariadb-client xsel xdotool"
+packages="mono-devel libgdiplus xvfb xauth mariadb-server mariadb-client xsel xdotool python3"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     apt-get update -q

@@ -1,9 +1,8 @@
 #!/usr/bin/env bash
-# Programı bir kişi için başlatır; README'deki gibi xvfb-run içinde çalıştırılır.
+# Programı bir kişi için başlatır; README'deki gibi scripts/setup.sh'ten sonra xvfb-run içinde çalıştırılır.
 # Uzak bilgisayar (stubs/RemoteHost): oda 123 456 789, şifre 1234; komutları bu terminalden alır.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-bash scripts/setup.sh
 dotnet build stubs/RemoteHost/RemoteHost.csproj -c Release -nologo -v q
 dotnet build src/UzakMasaustu.csproj -nologo -v q
 mkdir -p "$HOME/Desktop"
