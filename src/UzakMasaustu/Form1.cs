@@ -25,8 +25,8 @@ namespace UzakMasaustu
         public Form1()
         {
             InitializeComponent();
-            txtRemoteId.Enter += (s, e) => _viewHasFocus = false;
-            txtPassword.Enter += (s, e) => _viewHasFocus = false;
+            // Üst paneldeki bir denetim (metin kutuları, düğmeler, ekran listesi) odaklanınca tuşlar karşıya gitmez
+            foreach (Control control in panelTop.Controls) control.Enter += (s, e) => _viewHasFocus = false;
         }
 
         private async void Form1_Load(object sender, EventArgs e)
