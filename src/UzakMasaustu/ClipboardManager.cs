@@ -11,7 +11,7 @@ namespace UzakMasaustu
 {
     /// <summary>
     /// Yerel panoyu izler (metin, dosya/klasör listesi) ve uzak taraftan gelenleri panoya yazar.
-    /// WinForms Clipboard çağrıları STA thread'de çalışmalı; çağıranlar background thread'ler.
+    /// WinForms Clipboard çağrıları STA thread'de çalışmalı (pencere açıkken onun UI thread'inde); çağıranlar background thread'ler.
     /// </summary>
     public class ClipboardManager
     {
@@ -165,7 +165,13 @@ namespace UzakMasaustu
                 }
             };
 
-            if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
+            // Ana pencere açıkken onun UI thread'inde: Mono'da başka thread'lerden okunan pano zaman zaman Latin-1 ya da boş gelir
+            Form owner = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.IsHandleCreated && !f.IsDisposed);
+            if (owner != null && owner.InvokeRequired)
+            {
+                owner.Invoke(body);
+            }
+            else if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
             {
                 body();
             }

@@ -47,10 +47,10 @@ public class ClipboardTests : IDisposable
 
     private string[] Sources => new[] { Path.Combine(_dir, "rapor.txt"), Path.Combine(_dir, "Klasör") };
 
-    // Mono'nun panosu thread'ler arasında paylaşılan durum tutar; izleme ile çakışan okuma tekrar denenir
-    private static string ClipboardText() => Sta.Run(() => { try { return Clipboard.GetText(); } catch (NullReferenceException) { return null; } });
+    // Pano programdaki gibi UI thread'inde okunur (Mono'da başka thread'ler zaman zaman Latin-1 ya da boş okur)
+    private string ClipboardText() => _ui.Run(() => { try { return Clipboard.GetText(); } catch (NullReferenceException) { return null; } });
 
-    private static string[] ClipboardFiles() => Sta.Run(() => { try { return Clipboard.GetFileDropList()?.Cast<string>().ToArray(); } catch (NullReferenceException) { return null; } });
+    private string[] ClipboardFiles() => _ui.Run(() => { try { return Clipboard.GetFileDropList()?.Cast<string>().ToArray(); } catch (NullReferenceException) { return null; } });
 
     private void AssertSameTree(string expectedRoot, string actualRoot)
     {
@@ -75,12 +75,14 @@ public class ClipboardTests : IDisposable
     public void TextFromRemote_LandsInClipboard_AndIsNotSentBack()
     {
         int mark = _host.Mark;
-        string text = "uzaktan gelen " + Guid.NewGuid().ToString("N").Substring(0, 6);
 
-        _host.Command("text " + text);
-
-        Wait.Until(() => ClipboardText() == text);
-        Thread.Sleep(1000);
+        // Türkçe harfler: başka thread'den okunan pano bunları bozuk okuyup karşıya geri gönderebilir
+        foreach (var text in new[] { "uzaktan gelen yazı", "şöyle böyle ığdır", "çağrı üçüncü" })
+        {
+            _host.Command("text " + text);
+            Wait.Until(() => ClipboardText() == text);
+            Thread.Sleep(1500);
+        }
         Assert.DoesNotContain(_host.Lines(mark), l => l.StartsWith("[pano] metin"));
     }
 
@@ -91,7 +93,7 @@ public class ClipboardTests : IDisposable
         var list = new StringCollection();
         list.AddRange(Sources);
 
-        Sta.Run(() => { Clipboard.SetFileDropList(list); return 0; });
+        _ui.Run(() => Clipboard.SetFileDropList(list));
 
         _host.WaitFor(l => l.StartsWith("[pano] dosyalar bildirildi: 2 öğe") && l.EndsWith(": rapor.txt, Klasör"), from: mark);
         string line = _host.WaitFor(l => l.StartsWith("[pano] paket açıldı: "), 30000, mark);

@@ -113,19 +113,6 @@ public sealed class UiThread
     public void Run(Action action) => _host.Invoke(action);
 }
 
-public static class Sta
-{
-    public static T Run<T>(Func<T> func)
-    {
-        T result = default(T);
-        var thread = new Thread(() => result = func());
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        return result;
-    }
-}
-
 public static class Proc
 {
     public static int Exec(string file, string args, string stdin = null)
