@@ -14,5 +14,5 @@ until (exec 3<>/dev/tcp/127.0.0.1/8080) 2>/dev/null; do sleep 0.5; done
 mono src/bin/Debug/net48/UzakMasaustu.exe &
 app=$!
 trap 'kill $host $app 2>/dev/null' EXIT
-echo "Program açık (DISPLAY=$DISPLAY XAUTHORITY=${XAUTHORITY:-}). Komutlar: text <metin> | files <yol>... | pause | resume | stop"
+echo "Program açık (DISPLAY=$DISPLAY XAUTHORITY=${XAUTHORITY:-}). Komutlar: text <metin> | files <yol>... | paste | pause | resume | stop"
 wait $app

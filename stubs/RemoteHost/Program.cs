@@ -4,7 +4,7 @@
 //  - WebSocket: {"type":"join"} ile odaya katılım; komut satırında verilen odaları (--room/--password)
 //    kendisi "uzak bilgisayar" olarak karşılar, diğer odalarda mesajları odadaki öbür tarafa aktarır.
 //  - Düz HTTP GET: arayanın adresini metin olarak döner (http_proxy ile gelen IP servis istekleri).
-// stdin komutları: text <metin> | files <yol>... | pause | resume | stop
+// stdin komutları: text <metin> | files <yol>... | paste | pause | resume | stop
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -131,7 +131,6 @@ async Task OnText(Peer p, string text)
             break;
         case "clipboard-files-pending":
             Log($"[pano] dosyalar bildirildi: {msg["count"]} öğe ({msg["sizeInfo"]}): {string.Join(", ", msg["items"].AsArray())}");
-            await p.Send(new JsonObject { ["type"] = "clipboard-paste-request", ["roomID"] = p.Room });
             break;
         case "clipboard-paste-request":
             await SendOfferedFiles(p);
@@ -300,12 +299,15 @@ async Task ReadCommands()
                         ["sizeInfo"] = $"{size / 1024.0:0.#}KB"
                     });
                 break;
+            case "paste":
+                foreach (var v in Viewers()) await v.Send(new JsonObject { ["type"] = "clipboard-paste-request", ["roomID"] = v.Room });
+                break;
             case "pause": paused = true; break;
             case "resume": paused = false; break;
             case "stop":
                 foreach (var v in Viewers()) await v.Send(new JsonObject { ["type"] = "control", ["action"] = "STOP_ALL" });
                 break;
-            default: Log("Komutlar: text <metin> | files <yol>... | pause | resume | stop"); continue;
+            default: Log("Komutlar: text <metin> | files <yol>... | paste | pause | resume | stop"); continue;
         }
         Log($"[komut] {parts[0]} tamam");
     }

@@ -96,6 +96,7 @@ public class ClipboardTests : IDisposable
         _ui.Run(() => Clipboard.SetFileDropList(list));
 
         _host.WaitFor(l => l.StartsWith("[pano] dosyalar bildirildi: 2 öğe") && l.EndsWith(": rapor.txt, Klasör"), from: mark);
+        _host.Command("paste");
         string line = _host.WaitFor(l => l.StartsWith("[pano] paket açıldı: "), 30000, mark);
         AssertSameTree(_dir, line.Substring("[pano] paket açıldı: ".Length));
     }
