@@ -838,8 +838,9 @@ public class ScreenReceiver
             {
                 // Clone detaches the bitmap from the MemoryStream. A Bitmap built on a stream
                 // needs that stream to stay open for its whole life, and this stream is closed by
-                // using.
-                newImage = (Bitmap)new Bitmap(ms).Clone();
+                // using; the decoded bitmap itself is disposed once cloned.
+                using (var decoded = new Bitmap(ms))
+                    newImage = (Bitmap)decoded.Clone();
             }
         }
         catch (Exception ex)
@@ -931,8 +932,9 @@ public class ScreenReceiver
         try
         {
             using (MemoryStream ms = new MemoryStream(imageBytes))
+            using (var decoded = new Bitmap(ms))
             {
-                newImage = (Bitmap)new Bitmap(ms).Clone();
+                newImage = (Bitmap)decoded.Clone();
             }
         }
         catch (Exception ex)
@@ -1211,9 +1213,9 @@ public class ScreenReceiver
 
             try
             {
-                // SendBinaryAsync is started inside Task.Run, but its task is not awaited, so a
-                // failed send is not caught here.
-                await Task.Run(() => { _webrtc.SendBinaryAsync(packetResult); });
+                // Task.Run awaits the task that SendBinaryAsync returns, so a failed send is
+                // caught below and the pending paths stay.
+                await Task.Run(() => _webrtc.SendBinaryAsync(packetResult));
                 StatusUpdate?.Invoke($"Dosya/klasör klipboard gönderildi. Adet: {paths.Length}");
             }
             catch (Exception) { throw; }

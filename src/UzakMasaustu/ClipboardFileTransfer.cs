@@ -127,7 +127,7 @@ namespace UzakMasaustu
                             // advance itemIndex.
                             if (File.Exists(fullInput))
                             {
-                                var fileName = Path.GetFileName(fullInput);
+                                var fileName = GetUniqueItemName(items, Path.GetFileName(fullInput));
                                 if (AddFileEntry(
                                     archive,
                                     fullInput,
@@ -145,7 +145,7 @@ namespace UzakMasaustu
                             else if (Directory.Exists(fullInput))
                             {
                                 var rootDirectory = new DirectoryInfo(fullInput);
-                                var rootName = rootDirectory.Name;
+                                var rootName = GetUniqueItemName(items, rootDirectory.Name);
                                 if (AddDirectoryEntries(
                                     archive,
                                     rootDirectory.FullName,
@@ -427,12 +427,12 @@ namespace UzakMasaustu
             try
             {
                 var normalized = NormalizeZipPath(entryName);
-                var entry = archive.CreateEntry(normalized, CompressionLevel.Fastest);
 
                 // FileShare.ReadWrite allows reading files that other processes have open for
-                // writing.
+                // writing. The entry is created only once the source is open, so a file that
+                // cannot be opened leaves no empty entry behind.
                 using (var source = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var destination = entry.Open())
+                using (var destination = archive.CreateEntry(normalized, CompressionLevel.Fastest).Open())
                 {
                     CopyStreamWithProgress(source, destination, onBytesCopied);
                 }
@@ -568,6 +568,18 @@ namespace UzakMasaustu
         private static string FormatMb(long bytes)
         {
             return (bytes / 1024.0 / 1024.0).ToString("0.0");
+        }
+
+        /// <summary>
+        /// Items with the same name from different folders would share their zip entries and
+        /// overwrite one another on extraction, so a repeated name becomes "name (2).ext".
+        /// </summary>
+        private static string GetUniqueItemName(JArray items, string name)
+        {
+            var unique = name;
+            for (var i = 2; items.Any(x => string.Equals((string)x, unique, StringComparison.OrdinalIgnoreCase)); i++)
+                unique = Path.GetFileNameWithoutExtension(name) + " (" + i + ")" + Path.GetExtension(name);
+            return unique;
         }
 
         private static string NormalizeZipPath(string path)

@@ -87,8 +87,8 @@ namespace UzakMasaustu
                     }
                     catch (Exception ex)
                     {
+                        // Yetki yoksa veritabanı önceden var olmalıdır; yoksa aşağıdaki bağlantı hata verir
                         try { System.Diagnostics.Debug.WriteLine($"[DB] CREATE DATABASE attempt failed or not permitted: {ex.GetType().Name} - {ex.Message}"); } catch { }
-                        throw;
                     }
                 }
             }

@@ -240,8 +240,12 @@ namespace UzakMasaustu
                 }))
             {
                 // The wait is limited to 5000 ms so that a hung PowerShell process cannot block
-                // startup indefinitely.
-                process.WaitForExit(5000); // 5 saniye timeout
+                // startup indefinitely; one still running then is killed and counts as failed.
+                if (!process.WaitForExit(5000)) // 5 saniye timeout
+                {
+                    process.Kill();
+                    throw new Exception("PowerShell zaman aşımı (5 saniye)");
+                }
 
                 // A nonzero exit code is turned into an exception carrying stderr, so
                 // CreateShortcut sees the fallback as failed.
@@ -312,12 +316,14 @@ namespace UzakMasaustu
         /// </summary>
         private static bool IsShortcutTargetCorrect(string shortcutPath, string expectedTarget)
         {
+            object shell = null;
+            object shortcut = null;
             try
             {
                 // WScript.Shell's CreateShortcut also opens an existing .lnk file, which is how
                 // its current target is read here.
-                object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-                object shortcut = shell?.GetType().InvokeMember(
+                shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+                shortcut = shell?.GetType().InvokeMember(
                     "CreateShortcut",
                     System.Reflection.BindingFlags.InvokeMethod,
                     null,
@@ -333,13 +339,6 @@ namespace UzakMasaustu
                     null
                 ) as string;
 
-                // COM nesnelerini temizle
-                if (shortcut != null && System.Runtime.InteropServices.Marshal.IsComObject(shortcut))
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(shortcut);
-                
-                if (shell != null && System.Runtime.InteropServices.Marshal.IsComObject(shell))
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(shell);
-
                 // Karşılaştırma (case-insensitive)
                 return string.Equals(currentTarget, expectedTarget, StringComparison.OrdinalIgnoreCase);
             }
@@ -348,6 +347,15 @@ namespace UzakMasaustu
                 // Any failure while reading the existing shortcut counts as "not correct". The
                 // caller then recreates the shortcut instead of stopping.
                 return false;
+            }
+            finally
+            {
+                // COM nesnelerini temizle (okuma hata verse de)
+                if (shortcut != null && System.Runtime.InteropServices.Marshal.IsComObject(shortcut))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(shortcut);
+                
+                if (shell != null && System.Runtime.InteropServices.Marshal.IsComObject(shell))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(shell);
             }
         }
     }

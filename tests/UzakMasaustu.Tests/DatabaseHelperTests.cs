@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UzakMasaustu;
 using Xunit;
 
@@ -132,18 +133,38 @@ public class DatabaseHelperTests
     {
         Assert.True(DatabaseHelper.CheckConnection());
 
-        // Kapalı bir porta işaret eden ikinci bir ayar dosyası, ayrı bir AppDomain'de
+        // Kapalı bir porta işaret eden ikinci bir ayar dosyası
+        Assert.False((bool)WithConfig(c => c.Replace("Port=3306", "Port=1"),
+            () => AppDomain.CurrentDomain.SetData("sonuc", DatabaseHelper.CheckConnection())));
+    }
+
+    [Fact]
+    public void ExistingDatabase_IsEnough_WithoutCreateDatabaseRight()
+    {
+        string room = MyRoom();
+
+        // Yalnız tablolarda yetkili, veritabanı oluşturamayan bir kullanıcı
+        Assert.Equal(0, Proc.Exec("mysql", "-uroot", @"CREATE USER IF NOT EXISTS 'uzak_sinirli'@'127.0.0.1' IDENTIFIED BY 'sinirli123';
+            GRANT SELECT, INSERT, UPDATE, DELETE, CREATE, ALTER, INDEX ON uzakmasaustu.room_ids TO 'uzak_sinirli'@'127.0.0.1';"));
+
+        Assert.Equal(room, WithConfig(c => Regex.Replace(c, "User ID=[^;]*;Password=[^;]*", "User ID=uzak_sinirli;Password=sinirli123"),
+            () => AppDomain.CurrentDomain.SetData("sonuc", DatabaseHelper.TryGetRoomIdForThisMachine())));
+    }
+
+    // Değiştirilmiş bir ayar dosyasıyla ayrı bir AppDomain'de çalışır; "sonuc" verisini döner
+    private static object WithConfig(Func<string, string> edit, CrossAppDomainDelegate call)
+    {
         string config = Path.GetTempFileName();
-        File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("Port=3306", "Port=1"));
-        var domain = AppDomain.CreateDomain("kapali", null, new AppDomainSetup
+        File.WriteAllText(config, edit(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)));
+        var domain = AppDomain.CreateDomain("ayar", null, new AppDomainSetup
         {
             ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
             ConfigurationFile = config
         });
         try
         {
-            domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("sonuc", DatabaseHelper.CheckConnection()));
-            Assert.False((bool)domain.GetData("sonuc"));
+            domain.DoCallBack(call);
+            return domain.GetData("sonuc");
         }
         finally
         {

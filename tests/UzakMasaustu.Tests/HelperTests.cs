@@ -66,9 +66,15 @@ public class ClipboardFileTransferTests : IDisposable
         var data = new byte[70000];
         new Random(1).NextBytes(data);
         File.WriteAllBytes(Path.Combine(folder, "alt", "veri.bin"), data);
+        string locked = Path.Combine(folder, "kilitli.txt");
+        File.WriteAllText(locked, "açılamaz");
         int lastPercent = 0;
 
-        Assert.True(ClipboardFileTransfer.TryCreatePacket(new[] { file, folder, file.ToUpperInvariant(), " " }, out byte[] packet, out string error, (p, m) => lastPercent = p));
+        // Başka bir yerde kilitli olan dosya atlanır
+        byte[] packet;
+        string error;
+        using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.True(ClipboardFileTransfer.TryCreatePacket(new[] { file, folder, file.ToUpperInvariant(), " " }, out packet, out error, (p, m) => lastPercent = p));
         Assert.Null(error);
         Assert.Equal(100, lastPercent);
         Assert.True(ClipboardFileTransfer.IsClipboardPacket(packet));
@@ -78,6 +84,7 @@ public class ClipboardFileTransferTests : IDisposable
         Assert.Equal("içerik", File.ReadAllText(paths[0]));
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(paths[1], "alt", "veri.bin")));
         Assert.True(Directory.Exists(Path.Combine(paths[1], "Boş")));
+        Assert.False(File.Exists(Path.Combine(paths[1], "kilitli.txt")));
     }
 
     [Fact]
