@@ -91,7 +91,8 @@ public class Form1Tests : IDisposable
 
         _host.WaitFor(l => l.StartsWith("[kontrol] VIEWER_DISCONNECT"), from: mark);
         Wait.Until(() => "Kullanıcı bağlantıyı kesti".Equals(Db.Scalar("SELECT disconnection_reason FROM connection_logs WHERE id = @p", logId)));
-        Assert.True(_ui.Run(() => Find("btnConnect").Enabled));
+        // Düğme, kayıt yazıldıktan sonra UI iş parçacığında açılır
+        Wait.Until(() => _ui.Run(() => Find("btnConnect").Enabled));
     }
 
     [Fact]
