@@ -363,8 +363,8 @@ namespace UzakMasaustu
                 }
                 else
                 {
-                    candidateTopLevel = Directory.GetDirectories(tempRoot).Cast<string>()
-                        .Concat(Directory.GetFiles(tempRoot).Cast<string>());
+                    candidateTopLevel = Directory.GetDirectories(tempRoot)
+                        .Concat(Directory.GetFiles(tempRoot));
                 }
 
                 // Case-insensitive de-duplication, matching Windows path semantics.

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using MySql.Data.MySqlClient;
@@ -62,7 +60,6 @@ namespace UzakMasaustu
         private static void EnsureDatabaseAndTable()
         {
             // Create database if it doesn't exist
-            var cfg = new MySqlConnectionStringBuilder(RootConnectionString);
             using (var conn = new MySqlConnection(RootConnectionString))
             {
                 try
