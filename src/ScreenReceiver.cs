@@ -7,9 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using System.Runtime.Remoting.Contexts;
-using System.Net.Http;
-using System.Security.Authentication;
 using UzakMasaustu;
 
 public class ScreenReceiver
@@ -251,7 +248,7 @@ public class ScreenReceiver
                     {
                         DrawFrameFromBytes(data);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                     finally
@@ -269,8 +266,7 @@ public class ScreenReceiver
             // START_STREAM goes out only once until StopReceivingAsync clears the flag.
             _webrtc.ConnectionEstablished += async () =>
             {
-                string msg = $"[Viewer] ConnectionEstablished event tetiklendi! _startStreamSent={_startStreamSent}";
-                StatusUpdate?.Invoke(msg);
+                StatusUpdate?.Invoke($"[Viewer] ConnectionEstablished event tetiklendi! _startStreamSent={_startStreamSent}");
                 
                 _connectionEstablished = true;
                 
@@ -304,8 +300,7 @@ public class ScreenReceiver
                 }
                 else
                 {
-                    string msg2 = $"[Viewer] Connection established (START_STREAM zaten gönderildi)";
-                    StatusUpdate?.Invoke(msg2);
+                    StatusUpdate?.Invoke("[Viewer] Connection established (START_STREAM zaten gönderildi)");
                 }
             };
             _webrtc.ConnectionFailed += reason =>
@@ -326,8 +321,7 @@ public class ScreenReceiver
                     else
                     {
                         LastFailureReason = reason;
-                        string status = $"[Viewer] Bağlantı Hatası: " + reason;
-                        StatusUpdate?.Invoke(status);
+                        StatusUpdate?.Invoke("[Viewer] Bağlantı Hatası: " + reason);
                         ConnectionFailed?.Invoke(reason);
                     }
 
@@ -338,8 +332,7 @@ public class ScreenReceiver
             };
             
             // WebRTC'yi başlat (15 saniye timeout)
-            string waitMsg = $"[Viewer] WebRTC başlatılıyor. Oda: " + _roomID;
-            StatusUpdate?.Invoke(waitMsg);
+            StatusUpdate?.Invoke("[Viewer] WebRTC başlatılıyor. Oda: " + _roomID);
             
             // StartAsync'i task olarak al, sonra timeout ile wrap et
             var startTask = _webrtc.StartAsync();
@@ -353,8 +346,7 @@ public class ScreenReceiver
             if (completedTask == timeoutTask)
             {
                 // Timeout oldu - StartAsync hala çalışıyor
-                string timeoutMsg = $"[Viewer] TIMEOUT: Bağlanmak istediğiniz bilgisayarın programı açık değil yada interneti yok";
-                StatusUpdate?.Invoke(timeoutMsg);
+                StatusUpdate?.Invoke("[Viewer] TIMEOUT: Bağlanmak istediğiniz bilgisayarın programı açık değil yada interneti yok");
                 _isConnected = false;
                 await StopReceivingAsync();
                 return; // Hata olsa bile exception throw ETME, sessiz bırak
@@ -370,8 +362,7 @@ public class ScreenReceiver
                 }
                 catch (Exception ex)
                 {
-                    string errorMsg = $"[Viewer] WebRTC başlatma hatası: " + ex.GetType().Name + " - " + ex.Message;
-                    StatusUpdate?.Invoke(errorMsg);
+                    StatusUpdate?.Invoke("[Viewer] WebRTC başlatma hatası: " + ex.GetType().Name + " - " + ex.Message);
                     LastFailureReason = ex.Message;
                     _isConnected = false;
                     await StopReceivingAsync();
@@ -379,8 +370,7 @@ public class ScreenReceiver
                 }
             }
             
-            string phaseMsg = "Bağlantı kuruluyor";
-            StatusUpdate?.Invoke(phaseMsg);
+            StatusUpdate?.Invoke("Bağlantı kuruluyor");
             
             // Viewer'a bağlantı isteği gönder ve cevap bekle
             if (RequestConfirm != null)
@@ -389,8 +379,7 @@ public class ScreenReceiver
                 if (!allowed)
                 {
                     WasRejected = true;
-                    string rejectMsg = "[Viewer] Karşı taraf bağlantıyı red etti";
-                    StatusUpdate?.Invoke(rejectMsg);
+                    StatusUpdate?.Invoke("[Viewer] Karşı taraf bağlantıyı red etti");
                     await StopReceivingAsync();
                     return;
                 }
@@ -464,8 +453,7 @@ public class ScreenReceiver
                 }
             }
             
-            string preparingMsg = "Kuruluyor, lütfen bekleyin...";
-            StatusUpdate?.Invoke(preparingMsg);
+            StatusUpdate?.Invoke("Kuruluyor, lütfen bekleyin...");
 
             // Clipboard sync
             try
@@ -584,7 +572,7 @@ public class ScreenReceiver
             StatusUpdate?.Invoke("Bağlantı durduruldu.");
     }
 
-    // ⭐ Kontrol komutlarını gönder (relay sunucu üzerinden)
+    // Kontrol komutlarını gönder (relay sunucu üzerinden)
     public void SendControlCommand(string jsonCommand)
     {
         if (_webrtc != null)
@@ -666,7 +654,7 @@ public class ScreenReceiver
 
             if (type == "metadata")
             {
-                // ==== YENİ: Metadata event (görüntü boyutları) ====
+                // Metadata event (görüntü boyutları)
                 try
                 {
                     int imageWidth = obj["imageWidth"]?.Value<int>() ?? 0;
@@ -775,7 +763,7 @@ public class ScreenReceiver
                 try
                 {
                     var arr = obj["items"] as JArray;
-                    int count0 = obj["count"]?.Value<int>() ?? 0;
+                    int count = obj["count"]?.Value<int>() ?? 0;
                     string sizeInfo = obj["sizeInfo"]?.ToString() ?? "";
                     string[] names = arr?.Select(i => i?.ToString()).Where(i => !string.IsNullOrEmpty(i)).ToArray() ?? new string[0];
                     
@@ -785,8 +773,8 @@ public class ScreenReceiver
 
                     NotifyPasteRequested();
 
-                    StatusUpdate?.Invoke($"[Dosya Clipboard] Karşı tarafta {count0} öğe kopyalandı ({sizeInfo}).");
-                    TransferStatusUI.Show("📋 Pano Hazır", $"{count0} öğe kopyalandı ({sizeInfo}). İndirmek için Yapıştır.", 0);
+                    StatusUpdate?.Invoke($"[Dosya Clipboard] Karşı tarafta {count} öğe kopyalandı ({sizeInfo}).");
+                    TransferStatusUI.Show("📋 Pano Hazır", $"{count} öğe kopyalandı ({sizeInfo}). İndirmek için Yapıştır.", 0);
                 }
                 catch (Exception) { }
             }
@@ -820,8 +808,7 @@ public class ScreenReceiver
         }
         catch (Exception ex)
         {
-            string status = "KR�T�K ��LEME HATASI (Viewer): " + ex.Message + ". Hata Verisi (�lk 100 Karakter): " + json.Substring(0, Math.Min(100, json.Length));
-            StatusUpdate?.Invoke(status);
+            StatusUpdate?.Invoke("KR�T�K ��LEME HATASI (Viewer): " + ex.Message + ". Hata Verisi (�lk 100 Karakter): " + json.Substring(0, Math.Min(100, json.Length)));
         }
     }
 
@@ -937,7 +924,7 @@ public class ScreenReceiver
                 newImage = (Bitmap)decoded.Clone();
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             return;
         }
@@ -1006,7 +993,7 @@ public class ScreenReceiver
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // Best-effort: Continue on error
                         newImage?.Dispose();
@@ -1087,8 +1074,7 @@ public class ScreenReceiver
                     ["roomID"] = _roomID
                 };
 
-                string json = obj.ToString(Newtonsoft.Json.Formatting.None);
-                await _webrtc.SendTextAsync(json);
+                await _webrtc.SendTextAsync(obj.ToString(Newtonsoft.Json.Formatting.None));
                 StatusUpdate?.Invoke($"Klipboard metni Sharer'a gönderi ldi: {text.Length} karakter");
             }
         }
@@ -1211,14 +1197,10 @@ public class ScreenReceiver
 
             StatusUpdate?.Invoke("[Dosya Clipboard] %100 - Gönderim başlıyor");
 
-            try
-            {
-                // Task.Run awaits the task that SendBinaryAsync returns, so a failed send is
-                // caught below and the pending paths stay.
-                await Task.Run(() => _webrtc.SendBinaryAsync(packetResult));
-                StatusUpdate?.Invoke($"Dosya/klasör klipboard gönderildi. Adet: {paths.Length}");
-            }
-            catch (Exception) { throw; }
+            // Task.Run awaits the task that SendBinaryAsync returns, so a failed send is
+            // caught below and the pending paths stay.
+            await Task.Run(() => _webrtc.SendBinaryAsync(packetResult));
+            StatusUpdate?.Invoke($"Dosya/klasör klipboard gönderildi. Adet: {paths.Length}");
             
             _pendingLocalFilePaths = null;
         }
@@ -1367,7 +1349,7 @@ public class ScreenReceiver
                 // it in place so a later call can retry.
                 _pendingRemoteFilePaths = null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         });
@@ -1392,12 +1374,9 @@ public class ScreenReceiver
             long nowTicks = System.DateTime.UtcNow.Ticks;
             TimeSpan timeSinceLastFrame = System.TimeSpan.FromTicks(nowTicks - _lastFrameReceivedTicks);
             
-            // The literal 60 matches FrameTimeoutSeconds, which is used only in the message text.
-            // Changing one without the other makes the warning wrong.
-            if (timeSinceLastFrame.TotalSeconds > 60)
+            if (timeSinceLastFrame.TotalSeconds > FrameTimeoutSeconds)
             {
-                string timeoutMsg = $"[UYARI] {FrameTimeoutSeconds} saniyedir frame alınamıyor! Bağlantı donmuş olabilir.";
-                StatusUpdate?.Invoke(timeoutMsg);
+                StatusUpdate?.Invoke($"[UYARI] {FrameTimeoutSeconds} saniyedir frame alınamıyor! Bağlantı donmuş olabilir.");
                 StatusUpdate?.Invoke("[ScreenReceiver] Görüntü akışı durdu, yeniden bağlanılıyor...");
                 
                 // Teardown and the failure event run off the timer thread. After the stop, the
@@ -1413,13 +1392,13 @@ public class ScreenReceiver
                         // reconnects starts from a stopped state.
                         ConnectionFailed?.Invoke("Görüntü akışı durdu");
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 });
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
     }
